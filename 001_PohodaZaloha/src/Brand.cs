@@ -14,7 +14,7 @@ namespace PohodaZaloha
     /// </summary>
     public static class Brand
     {
-        public const string Firma = "VZOR s.r.o.";
+        public const string Autor = "VZOR s.r.o.";
         /// <summary>Drobný řádek do zápatí – stejný jako v ZáloháPohody.</summary>
         public const string Paticka = "VZOR s.r.o. · IČO 12345678 · Mesto · www.vzorfirma.example · info@vzorfirma.example";
         public const string Web = "https://www.vzorfirma.example";
