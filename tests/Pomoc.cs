@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Xunit;
+
+// ZalohaMdb drží pojmenovaný mutex a Najdi čte proměnnou ProgramFiles: testy běží po jednom.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PohodaZaloha.Tests
 {

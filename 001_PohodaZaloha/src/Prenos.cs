@@ -157,7 +157,7 @@ namespace PohodaZaloha
                     cesta = mistni;
                 }
                 int vsech, sIco;
-                Spocitej(cesta, out vsech, out sIco);
+                Spocitej(cesta, out sIco, out vsech);
                 int pocet = kand.Jiste ? sIco : vsech;
                 // Candidates without databases are dropped here, so a folder is never listed just
                 // because a source named it.
