@@ -246,7 +246,7 @@ namespace PohodaZaloha
                         // known prefix, and otherwise from the path.
                         podslozka[i].Text = n.Program.StartsWith("PAMICA") ? "PAMICA" : (n.Program.StartsWith("POHODA") ? "POHODA" : ZdrojZalohy.NazevPodleCesty(n.Cesta));
                         box.Text = n.Cesta;
-                        doplneno.Add(n.ToString());
+                        doplneno.Add(n.Cesta);
                         break;
                     }
             }
@@ -255,7 +255,7 @@ namespace PohodaZaloha
                 seznam.Add("• " + n.ToString());
             if (doplneno.Count > 0)
             {
-                StavVlevo.Text = "Doplněno automaticky: " + nalez[0].Cesta + (doplneno.Count > 1 ? " a další" : "") + " – zkontrolujte a uložte";
+                StavVlevo.Text = "Doplněno automaticky: " + doplneno[0] + (doplneno.Count > 1 ? " a další" : "") + " – zkontrolujte a uložte";
                 // The automatic search at startup shows a dialog only when more than one folder
                 // was found.
                 if (rucne || nalez.Count > 1)
@@ -508,12 +508,14 @@ namespace PohodaZaloha
             // is passed separately at registration.
             string xml = Planovac.Xml(exe, "/auto /ini:\"" + n.Ini + "\"", n.Cas, n.Dny, n.Ucet, heslo, "POHODA/PAMICA - Záloha MDB v0.3.5 – záloha databází POHODY (" + Planovac.PopisPlanu(n.Cas, n.Dny) + "). Autor s.r.o. - www.autor.example");
             string soubor = Path.Combine(n.IniSlozka, "uloha-" + n.NazevUlohy + ".xml");
-            // The XML copy is optional, so a write failure does not stop saving.
-            try { File.WriteAllText(soubor, xml, Encoding.Unicode); } catch { /* definice je jen pomocná kopie */ }
+            // The XML copy is optional, so a write failure does not stop saving; the messages then
+            // do not offer the file for a manual import.
+            bool zapsano = false;
+            try { File.WriteAllText(soubor, xml, Encoding.Unicode); zapsano = true; } catch { /* definice je jen pomocná kopie */ }
 
             if (!chkRegistrovat.Checked)
             {
-                Info("Nastavení uloženo:\n" + n.Ini + "\n\nDefinice úlohy pro ruční import do Plánovače:\n" + soubor);
+                Info("Nastavení uloženo:\n" + n.Ini + (zapsano ? "\n\nDefinice úlohy pro ruční import do Plánovače:\n" + soubor : "\n\nDefinici úlohy se nepodařilo zapsat do " + soubor + "."));
                 return;
             }
 
@@ -540,7 +542,7 @@ namespace PohodaZaloha
                     if (Planovac.RestartJakoSpravce("/ini:\"" + n.Ini + "\"")) Close();
                 return;
             }
-            Chyba("Nastavení je uložené, ale úloha se nezaregistrovala:\n" + err + "\n\nDefinici úlohy lze naimportovat ručně v Plánovači úloh (Importovat úlohu):\n" + soubor);
+            Chyba("Nastavení je uložené, ale úloha se nezaregistrovala:\n" + err + (zapsano ? "\n\nDefinici úlohy lze naimportovat ručně v Plánovači úloh (Importovat úlohu):\n" + soubor : string.Empty));
         }
 
         private void SmazStarouUlohu(string novy)
@@ -626,6 +628,7 @@ namespace PohodaZaloha
         {
             string jmeno = tbUloha.Text.Trim();
             StavUlohy s = Planovac.Stav(jmeno);
+            if (s.Chyba != null) { Chyba("Stav úlohy se nepodařilo zjistit: " + s.Chyba); return; }
             if (!s.Existuje) { Info("Úloha \"" + jmeno + "\" v Plánovači není. Uložte nastavení se zaškrtnutou registrací."); return; }
             string e = Planovac.SpustHned(jmeno);
             if (e != null) Chyba(e);
