@@ -282,7 +282,7 @@ namespace PohodaZaloha
         {
             Zacni(Sirka, "Roztřídí soubory podle data na začátku názvu (RRMMDD nebo RRRRMMDD, např. 230601_2307_…zip) do podsložek rok\\měsíc. Přetřídí i soubory, které leží ve špatném měsíci. Nic nepřepisuje a každý přesun zapíše do protokolu ve složce.");
             Sekce("Kterou složku roztřídit");
-            Popisek("Složka:", 12, Y);
+            Popisek("Složka:", Lx, Y);
             tbSlozka = Pole(90, Y, R - 48 - 110 - 90);
             Button bT = TlacitkoSlozka(tbSlozka, R - 48 - 104, Y);
             Tip.SetToolTip(bT, "Vybrat složku se zálohami – náhled se pak udělá sám.");
@@ -304,13 +304,13 @@ namespace PohodaZaloha
             lv.FullRowSelect = true;
             lv.GridLines = true;
             lv.HeaderStyle = ColumnHeaderStyle.Nonclickable;
-            lv.Location = new Point(12, Y);
+            lv.Location = new Point(Lx, Y);
             lv.Size = new Size(300, 230);
             lv.Columns.Add("Rok\\měsíc", 130);
             lv.Columns.Add("Souborů k přesunu", 140, HorizontalAlignment.Right);
             Controls.Add(lv);
 
-            int x2 = 12 + 300 + 20;
+            int x2 = Lx + 300 + 20;
             lPresun = Souhrn("K přesunu:", x2, Y, true);
             Y += 28;
             lNaMiste = Souhrn("Už na správném místě:", x2, Y, false);
@@ -327,14 +327,14 @@ namespace PohodaZaloha
             Controls.Add(lStav);
             Y = radky + lv.Height + 8;
             pruh = new ProgressBar();
-            pruh.Location = new Point(12, Y);
-            pruh.Size = new Size(R - 12, 10);
+            pruh.Location = new Point(Lx, Y);
+            pruh.Size = new Size(R - Lx, 10);
             Controls.Add(pruh);
             Y += 18;
 
             Poznamka("Třídí soubory v kořeni složky a v existujících složkách roku (2024) a měsíce (2024\\03). Jiné podsložky a soubory bez data nemění. Když v cíli už soubor se stejným jménem je, nechá ho na místě (KONFLIKT v protokolu).", 2);
             Linka();
-            bProtokol = Tlacitko("Otevřít protokol", 12, Y, 130);
+            bProtokol = Tlacitko("Otevřít protokol", Lx, Y, 130);
             bZavrit = Tlacitko("Zavřít", R - 90, Y, 90);
             bTridit = HlavniTlacitko("Roztřídit", R - 90 - 8 - 130, Y, 130);
             bProtokol.Click += (a, b) => { if (posledniProtokol != null && File.Exists(posledniProtokol)) Process.Start("notepad.exe", "\"" + posledniProtokol + "\""); };

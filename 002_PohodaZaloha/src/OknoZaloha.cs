@@ -57,8 +57,8 @@ namespace PohodaZaloha
             int x2 = R - 128, x3 = x2 - 66, poleDo = x3 - 8 - 40;
             for (int i = 0; i < 3; i++)
             {
-                Popisek(popis[i], 12, Y);
-                zdroj[i] = Pole(170, Y, poleDo - 6 - 170);
+                Popisek(popis[i], Lx, Y);
+                zdroj[i] = Pole(Px, Y, poleDo - 6 - Px);
                 TlacitkoSlozka(zdroj[i], poleDo, Y);
                 Popisek("do složky:", x3, Y);
                 podslozka[i] = Pole(x2, Y, 128);
@@ -73,7 +73,7 @@ namespace PohodaZaloha
                 };
                 Y += 30;
             }
-            chkPodslozky = Zatrzitko("Procházet i podsložky", 170, Y);
+            chkPodslozky = Zatrzitko("Procházet i podsložky", Px, Y);
             Popisek("Maska:", 350, Y);
             tbMaska = Pole(400, Y, 80);
             Tip.SetToolTip(tbMaska, "Které soubory se zálohují, výchozí *.mdb.");
@@ -87,8 +87,8 @@ namespace PohodaZaloha
             int xJ = R - 80, xD = xJ - 6 - 56, xNum = xD - 44, poleDoC = xNum - 8 - 40;
             for (int i = 0; i < 3; i++)
             {
-                Popisek(popisC[i], 12, Y);
-                cil[i] = Pole(170, Y, poleDoC - 6 - 170);
+                Popisek(popisC[i], Lx, Y);
+                cil[i] = Pole(Px, Y, poleDoC - 6 - Px);
                 TlacitkoSlozka(cil[i], poleDoC, Y);
                 Popisek("držet:", xNum, Y);
                 drzet[i] = Cislo(xD, Y, 56, 0, 999, 0);
@@ -103,20 +103,20 @@ namespace PohodaZaloha
             }
             Poznamka("Každý zdroj má v cíli svou složku: <cíl>\\POHODA\\RRRR\\MM\\DD, <cíl>\\PAMICA\\RRRR\\MM\\DD. ZIP vznikne v prvním dostupném cíli a zkopíruje se do dalších. Držet 0 = nemazat; maže se jen soubory se jménem zálohy. V úloze Plánovače jen místní disky nebo UNC cesty (\\\\NAS\\Zalohy), ne namapovaná písmena.", 3);
 
-            Popisek("Komprese:", 12, Y);
-            cbKomprese = Vyber(170, Y, 170, "menší (optimal)", "rychlejší (fastest)");
+            Popisek("Komprese:", Lx, Y);
+            cbKomprese = Vyber(Px, Y, 170, "menší (optimal)", "rychlejší (fastest)");
             Popisek("Protokoly držet dní:", 380, Y);
             numProtokoly = Cislo(505, Y, 60, 0, 3650, 90);
             Tip.SetToolTip(numProtokoly, "Protokoly se ukládají do C:\\ProgramData\\POHODA-Zaloha\\protokoly. 0 = nemazat.");
             Y += 36;
 
             Sekce("Spouštění");
-            Popisek("Čas spuštění:", 12, Y);
+            Popisek("Čas spuštění:", Lx, Y);
             dtCas = new DateTimePicker();
             dtCas.Format = DateTimePickerFormat.Custom;
             dtCas.CustomFormat = "HH:mm";
             dtCas.ShowUpDown = true;
-            dtCas.Location = new Point(170, Y);
+            dtCas.Location = new Point(Px, Y);
             dtCas.Width = 80;
             Controls.Add(dtCas);
 
@@ -133,8 +133,8 @@ namespace PohodaZaloha
                 chkDen[i] = Zatrzitko(TydenText[i], 440 + i * 52, Y);
             Y += 32;
 
-            Popisek("Spouštět jako účet:", 12, Y);
-            tbUcet = Pole(170, Y, 220);
+            Popisek("Spouštět jako účet:", Lx, Y);
+            tbUcet = Pole(Px, Y, 220);
             Popisek("Heslo:", 406, Y);
             tbHeslo = Pole(454, Y, 200);
             tbHeslo.UseSystemPasswordChar = true;
@@ -144,14 +144,13 @@ namespace PohodaZaloha
             Poznamka("Heslo dostane jen Plánovač úloh, program ho neukládá. S heslem úloha běží i bez přihlášení; bez hesla jen, když je účet přihlášený. Po změně hesla účtu úlohu uložte znovu – jinak se potichu přestane spouštět.", 2);
 
             Sekce("Úloha");
-            Popisek("Název úlohy:", 12, Y);
-            tbUloha = Pole(170, Y, 260);
+            Popisek("Název úlohy:", Lx, Y);
+            tbUloha = Pole(Px, Y, 260);
             chkRegistrovat = Zatrzitko("Při uložení zaregistrovat v Plánovači (přepíše stejnojmennou)", 446, Y);
             Y += 34;
 
             {
-                const int sx = 12;
-                int xx = sx;
+                int xx = Lx;
                 Button bZkouska = Tlacitko("Zkouška nanečisto", xx, Y, 130); xx += 136;
                 Button bTed = Tlacitko("Zálohovat nyní", xx, Y, 115); xx += 121;
                 Button bStav = Tlacitko("Stav úlohy", xx, Y, 95); xx += 101;
@@ -175,7 +174,7 @@ namespace PohodaZaloha
             Poznamka("Postup: Zkouška nanečisto → Zálohovat nyní → zkontrolovat protokol → Uložit nastavení → Spustit úlohu. Ráno po prvním nočním běhu: Stav úlohy – dnešní datum posledního běhu a výsledek 0x0.", 2);
 
             Linka();
-            Button bIni = Tlacitko("Načíst INI…", 12, Y, 110);
+            Button bIni = Tlacitko("Načíst INI…", Lx, Y, 110);
             Tip.SetToolTip(bIni, "Převzít nastavení z pohoda-zaloha-mdb.ini skriptu v0.2 (nebo jiného INI).");
             bIni.Click += delegate { NactiCiziIni(); };
             Button bZavrit = Tlacitko("Zavřít", R - 90, Y, 90);

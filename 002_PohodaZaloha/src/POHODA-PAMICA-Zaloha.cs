@@ -287,23 +287,23 @@ namespace PohodaZaloha
                 : "Záloha podle nastavení v hlavním okně, pod přihlášeným uživatelem. Protokol se ukládá do C:\\ProgramData\\POHODA-Zaloha\\protokoly.");
             this.Text = "POHODA/PAMICA - Záloha MDB v0.3.5 - " + (zkouska ? "zkouška nanečisto" : "záloha");
 
-            lStav = new Label(); lStav.Font = Tucne; lStav.AutoSize = true; lStav.Location = new Point(12, Y);
+            lStav = new Label(); lStav.Font = Tucne; lStav.AutoSize = true; lStav.Location = new Point(Lx, Y);
             lStav.Text = zkouska ? "Zkouška nanečisto…" : "Zálohuji…";
             Controls.Add(lStav); Y += 24;
 
             vypis = new RichTextBox();
-            vypis.Location = new Point(12, Y); vypis.Size = new Size(R - 12, 380);
+            vypis.Location = new Point(Lx, Y); vypis.Size = new Size(R - Lx, 380);
             vypis.ReadOnly = true; vypis.BackColor = Color.White; vypis.Font = new Font("Consolas", 9F);
             vypis.WordWrap = false; vypis.DetectUrls = false; vypis.BorderStyle = BorderStyle.FixedSingle;
             Controls.Add(vypis); Y += 388;
 
             pruh = new ProgressBar();
-            pruh.Location = new Point(12, Y); pruh.Size = new Size(R - 12, 10);
+            pruh.Location = new Point(Lx, Y); pruh.Size = new Size(R - Lx, 10);
             pruh.Style = ProgressBarStyle.Marquee;
             Controls.Add(pruh); Y += 18;
             Linka();
 
-            bProtokol = Tlacitko("Otevřít protokol", 12, Y, 130); bProtokol.Enabled = false;
+            bProtokol = Tlacitko("Otevřít protokol", Lx, Y, 130); bProtokol.Enabled = false;
             bPrerusit = Tlacitko("Přerušit", R - 90 - 8 - 100, Y, 100);
             bZavrit = Tlacitko("Zavřít", R - 90, Y, 90); bZavrit.Enabled = false;
             Tip.SetToolTip(bPrerusit, "Dokončí rozpracovanou databázi a skončí.");
