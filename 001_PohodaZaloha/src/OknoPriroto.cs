@@ -41,12 +41,12 @@ namespace PohodaZaloha
             Control logo = Brand.LogoPanel(46);
             logo.Location = new Point(R - logo.Width, 8);
             Controls.Add(logo);
-            Label popis2 = new Label();
-            popis2.Text = popis;
-            popis2.ForeColor = Brand.Seda;
-            popis2.Location = new Point(Lx, 10);
-            popis2.Size = new Size(R - logo.Width - 20 - Lx, 56);
-            Controls.Add(popis2);
+            Label lPopis = new Label();
+            lPopis.Text = popis;
+            lPopis.ForeColor = Brand.Seda;
+            lPopis.Location = new Point(Lx, 10);
+            lPopis.Size = new Size(R - logo.Width - 20 - Lx, 56);
+            Controls.Add(lPopis);
             // Y is the running top of the next row; helpers that add a full row move it down.
             Y = 70;
             Linka();

@@ -32,7 +32,7 @@ namespace PohodaZaloha
         private const int E_ACCESSDENIED = -2147024891;
         private const int E_LOGON_FAILURE = -2147023570;
         private const int E_NONE_MAPPED = -2147023564;
-        private const int E_FILE_NOT_F = -2147024894;
+        private const int E_FILE_NOT_FOUND = -2147024894;
         private const int E_PATH_NOT_FOUND = -2147024893;
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace PohodaZaloha
                     int hr = Hresult(e);
                     // A missing task is a normal state: the result then has Existuje false and no
                     // error.
-                    if (hr == E_FILE_NOT_F || hr == E_PATH_NOT_FOUND)
+                    if (hr == E_FILE_NOT_FOUND || hr == E_PATH_NOT_FOUND)
                     {
                         return s;
                     }
@@ -241,8 +241,8 @@ namespace PohodaZaloha
                     if (Convert.ToInt32(Vlastnost(acts, "Count")) > 0)
                     {
                         // COM collections here are 1-based, so item 1 is the first action.
-                        object a0 = acts.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, acts, new object[] { 1 });
-                        s.Prikaz = Convert.ToString(Vlastnost(a0, "Path")) + " " + Convert.ToString(Vlastnost(a0, "Arguments"));
+                        object prvniAkce = acts.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, acts, new object[] { 1 });
+                        s.Prikaz = Convert.ToString(Vlastnost(prvniAkce, "Path")) + " " + Convert.ToString(Vlastnost(prvniAkce, "Arguments"));
                     }
                 }
                 catch
@@ -337,7 +337,7 @@ namespace PohodaZaloha
             }
             if (ex is FileNotFoundException)
             {
-                return E_FILE_NOT_F;
+                return E_FILE_NOT_FOUND;
             }
             // Other exceptions are mapped to their own HRESULT so Zprava always shows a code.
             return Marshal.GetHRForException(ex);
@@ -373,11 +373,11 @@ namespace PohodaZaloha
                 // Both streams are read fully before waiting, so a full pipe cannot block the
                 // child process; stdout is read first, so a very large stderr could still stall
                 // it.
-                string a = p.StandardOutput.ReadToEnd();
-                string b = p.StandardError.ReadToEnd();
+                string vystupStd = p.StandardOutput.ReadToEnd();
+                string vystupChyb = p.StandardError.ReadToEnd();
                 // ExitCode is read even if the 30 s wait timed out.
                 p.WaitForExit(30000);
-                vystup = (b + " " + a).Trim();
+                vystup = (vystupChyb + " " + vystupStd).Trim();
                 return p.ExitCode;
             }
         }

@@ -284,8 +284,8 @@ namespace PohodaZaloha
             Sekce("Kterou složku roztřídit");
             Popisek("Složka:", Lx, Y);
             tbSlozka = Pole(90, Y, R - 48 - 110 - 90);
-            Button bT = TlacitkoSlozka(tbSlozka, R - 48 - 104, Y);
-            Tip.SetToolTip(bT, "Vybrat složku se zálohami – náhled se pak udělá sám.");
+            Button bVybrat = TlacitkoSlozka(tbSlozka, R - 48 - 104, Y);
+            Tip.SetToolTip(bVybrat, "Vybrat složku se zálohami – náhled se pak udělá sám.");
             bNahled = Tlacitko("Náhled", R - 100, Y, 100);
             Tip.SetToolTip(tbSlozka, "Sem patří složka se zálohami, která se má roztřídit.\nMůžete ji napsat, vybrat tlačítkem … nebo přetáhnout myší do okna či na Roztrid-Zalohy.exe.");
             tbSlozka.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; Nahled(); } };

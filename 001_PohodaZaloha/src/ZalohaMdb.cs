@@ -201,7 +201,7 @@ namespace PohodaZaloha
                 string podsloz = Path.Combine(start.ToString("yyyy"), start.ToString("MM"), start.ToString("dd"));
                 var vyhledat = n.Podslozky ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
                 var soubory = new List<string>();
-                var vzdSouboru = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var pojmenovaniSouboru = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string zdroj in zdrojCesty)
                 {
                     if (!Directory.Exists(zdroj))
@@ -217,10 +217,10 @@ namespace PohodaZaloha
                     // A file found through overlapping sources is backed up once, under the
                     // subfolder name of the first source that listed it.
                     foreach (string soubor in nalezeno)
-                        if (!vzdSouboru.ContainsKey(soubor))
+                        if (!pojmenovaniSouboru.ContainsKey(soubor))
                         {
                             soubory.Add(soubor);
-                            vzdSouboru[soubor] = pojmenovaniZdroju[zdroj];
+                            pojmenovaniSouboru[soubor] = pojmenovaniZdroju[zdroj];
                         }
                 }
                 Celkem = soubory.Count;
@@ -239,14 +239,14 @@ namespace PohodaZaloha
                     }
                     poradi++;
                     string nazevSouboru = Path.GetFileName(soubor);
-                    string vzd = vzdSouboru[soubor];
+                    string pojmenovani = pojmenovaniSouboru[soubor];
                     // Example: prefix 240315_0930 and source name "Firma" give
                     // Firma\2024\03\15\240315_0930_Data.zip on every target. With an empty name
                     // the year folder sits directly in the target.
-                    string cil = vzd == "" ? podsloz : Path.Combine(vzd, podsloz);
+                    string cil = pojmenovani == "" ? podsloz : Path.Combine(pojmenovani, podsloz);
                     var cilPlne = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (string cil1 in dostupneCile)
-                        cilPlne[cil1] = Path.Combine(cil1, cil);
+                    foreach (string dostupnyCil in dostupneCile)
+                        cilPlne[dostupnyCil] = Path.Combine(dostupnyCil, cil);
 
                     string zaklad = Path.GetFileNameWithoutExtension(soubor);
                     string slozka = Path.GetDirectoryName(soubor);
@@ -400,7 +400,7 @@ namespace PohodaZaloha
                     // cancellation.
                     if (!hranice[cil].HasValue || Zrusit)
                         continue;
-                    DateTime hranice_ = hranice[cil].Value;
+                    DateTime hraniceMazani = hranice[cil].Value;
                     int smazano = 0;
                     var slozkyProUklid = new List<string>();
                     slozkyProUklid.Add(cil);
@@ -438,7 +438,7 @@ namespace PohodaZaloha
                                         continue;
                                     // The limit is exclusive: a day folder dated exactly on the
                                     // boundary is kept.
-                                    if (datum >= hranice_)
+                                    if (datum >= hraniceMazani)
                                         continue;
                                     foreach (string zip in Directory.GetFiles(denDir))
                                     {
@@ -467,7 +467,7 @@ namespace PohodaZaloha
                         }
                     }
                     if (!zkouska)
-                        Zapis(string.Format("Úklid v {0}: smazáno {1} záloh starších než {2:d. M. yyyy}", cil, smazano, hranice_));
+                        Zapis(string.Format("Úklid v {0}: smazáno {1} záloh starších než {2:d. M. yyyy}", cil, smazano, hraniceMazani));
                 }
 
                 if (!zkouska && n.UchovatProtokolyDni > 0)

@@ -288,8 +288,7 @@ namespace PohodaZaloha
 
         private void Nacti()
         {
-            // This local variable hides the zdroj field array within this method.
-            string zdroj = iniCesta;
+            string zdrojIni = iniCesta;
             if (!File.Exists(iniCesta))
             {
                 // Bez vlastního je okno naplněné z INI vedle programu – uloží se ale jen do iniCesta, toho vedle programu se netkne.
@@ -297,15 +296,15 @@ namespace PohodaZaloha
                 // The INI beside the program is only read, never written. It is used only when the
                 // own INI is missing and is a different file.
                 if (File.Exists(vedle) && !string.Equals(vedle, iniCesta, StringComparison.OrdinalIgnoreCase))
-                    zdroj = vedle;
+                    zdrojIni = vedle;
             }
-            Nastaveni n = Nastaveni.Nacti(zdroj);
+            Nastaveni n = Nastaveni.Nacti(zdrojIni);
             n.Ini = iniCesta;
             if (string.IsNullOrEmpty(n.Ucet))
                 n.Ucet = Environment.UserDomainName + "\\" + Environment.UserName;
             DoOkna(n);
-            if (zdroj != iniCesta)
-                StavVlevo.Text = "Převzato z " + zdroj + " – uloží se do " + iniCesta;
+            if (zdrojIni != iniCesta)
+                StavVlevo.Text = "Převzato z " + zdrojIni + " – uloží se do " + iniCesta;
             else
                 StavVlevo.Text = File.Exists(iniCesta) ? "Nastavení: " + iniCesta : "Nové nastavení – uloží se do " + iniCesta;
         }
