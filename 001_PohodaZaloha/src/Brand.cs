@@ -63,7 +63,7 @@ namespace PohodaZaloha
         /// <summary>Ikona programu (zobrazí se v oknech, úkolovce i hláškách).</summary>
         public static void NastavIkonu(Form f)
         {
-            try { f.Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); }
+            try { f.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
             catch { }
         }
 

@@ -174,7 +174,7 @@ namespace PohodaZaloha
             Directory.CreateDirectory(IniSlozka);
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("; Vzorova firma s.r.o. - www.vzorova-firma.example");
-            sb.AppendLine("; Vytvořeno: POHODA/PAMICA - Roztřídit zálohy v0.3.5, " + DateTime.Now.ToString("d. M. yyyy HH:mm"));
+            sb.AppendLine("; Vytvořeno: " + Program.Nazev + " v" + Program.Verze + ", " + DateTime.Now.ToString("d. M. yyyy HH:mm"));
             sb.AppendLine("; Nastavení se upravuje v okně POHODA-PAMICA-Zaloha.exe. Ruční úpravy jsou možné, okno je při uložení přepíše.");
             sb.AppendLine("; Formát je shodný s pohoda-zaloha-mdb v0.2 (skript v PowerShellu), sekce [Planovac] je nová.");
             sb.AppendLine();

@@ -89,7 +89,7 @@ namespace PohodaZaloha
         private static bool JeNaseJmeno(string nazev)
         {
             return nazev.StartsWith(Aplikace, StringComparison.OrdinalIgnoreCase)
-                || nazev.StartsWith("_roztrid-zalohy", StringComparison.OrdinalIgnoreCase);
+                || nazev.StartsWith("_" + Aplikace, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

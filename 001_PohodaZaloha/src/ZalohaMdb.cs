@@ -37,8 +37,7 @@ namespace PohodaZaloha
         {
             if (!File.Exists(ini))
                 return 2;
-            var zaloha = new ZalohaMdb(Nastaveni.Nacti(ini), zkouska, null);
-            return zaloha.Spust();
+            return new ZalohaMdb(Nastaveni.Nacti(ini), zkouska, null).Spust();
         }
 
         private void Zapis(string text, string uroven)
@@ -160,7 +159,7 @@ namespace PohodaZaloha
                     protokol = new StreamWriter(ProtokolCesta, false, new UTF8Encoding(true));
                     protokol.WriteLine("Dodavatel s.r.o. - www.dodavatel.example");
                     protokol.WriteLine(string.Format("Vytvořeno: {0} v{1}, {2}",
-                        "POHODA/PAMICA - Roztřídit zálohy", "0.3.5", start.ToString("yyyy-MM-dd HH:mm:ss")));
+                        "POHODA/PAMICA - Roztřídit zálohy", Program.Verze, start.ToString("yyyy-MM-dd HH:mm:ss")));
                     protokol.WriteLine(string.Format("Počítač: {0}   Účet: {1}\\{2}   INI: {3}",
                         Environment.MachineName, Environment.UserDomainName, Environment.UserName, n.Ini));
                     protokol.WriteLine();

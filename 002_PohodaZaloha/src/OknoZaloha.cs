@@ -292,7 +292,7 @@ namespace PohodaZaloha
             if (!File.Exists(iniCesta))
             {
                 // Bez vlastního je okno naplněné z INI vedle programu – uloží se ale jen do iniCesta, toho vedle programu se netkne.
-                string vedle = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "pohoda-zaloha-mdb.ini");
+                string vedle = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), Nastaveni.SouborIni);
                 // The INI beside the program is only read, never written. It is used only when the
                 // own INI is missing and is a different file.
                 if (File.Exists(vedle) && !string.Equals(vedle, iniCesta, StringComparison.OrdinalIgnoreCase))
@@ -504,7 +504,7 @@ namespace PohodaZaloha
             bool heslo = tbHeslo.Text != string.Empty;
             // Only a flag for whether a password was given goes into the XML. The password itself
             // is passed separately at registration.
-            string xml = Planovac.Xml(exe, "/auto /ini:\"" + n.Ini + "\"", n.Cas, n.Dny, n.Ucet, heslo, "POHODA/PAMICA - Záloha MDB v0.3.5 – záloha databází POHODY (" + Planovac.PopisPlanu(n.Cas, n.Dny) + "). Autor s.r.o. - www.autor.example");
+            string xml = Planovac.Xml(exe, "/auto /ini:\"" + n.Ini + "\"", n.Cas, n.Dny, n.Ucet, heslo, Program.Nazev + " v" + Program.Verze + " – záloha databází POHODY (" + Planovac.PopisPlanu(n.Cas, n.Dny) + "). Autor s.r.o. - www.autor.example");
             string soubor = Path.Combine(n.IniSlozka, "uloha-" + n.NazevUlohy + ".xml");
             // The XML copy is optional, so a write failure does not stop saving; the messages then
             // do not offer the file for a manual import.
@@ -546,13 +546,13 @@ namespace PohodaZaloha
         private void SmazStarouUlohu(string novy)
         {
             // Starší verze měla úlohu POHODA_ZALOHA_MDB, která spouštěla "POHODA-Zaloha.exe".
-            if (novy.Equals("POHODA_ZALOHA_MDB", StringComparison.OrdinalIgnoreCase)) return;
-            StavUlohy s = Planovac.Stav("POHODA_ZALOHA_MDB");
+            if (novy.Equals(Nastaveni.StaryNazevUlohy, StringComparison.OrdinalIgnoreCase)) return;
+            StavUlohy s = Planovac.Stav(Nastaveni.StaryNazevUlohy);
             // The old task is only touched when its command still points to the old executable
             // name.
             if (!s.Existuje || s.Prikaz.IndexOf("POHODA-Zaloha.exe", StringComparison.OrdinalIgnoreCase) < 0) return;
             if (!Dotaz("V Plánovači zůstala úloha \"POHODA_ZALOHA_MDB\" ze starší verze (" + s.Prikaz.Trim() + ").\nVedle nové úlohy by zálohovala podruhé. Smazat ji?")) return;
-            string e = Planovac.Smaz("POHODA_ZALOHA_MDB");
+            string e = Planovac.Smaz(Nastaveni.StaryNazevUlohy);
             if (e != null) Chyba(e);
         }
 

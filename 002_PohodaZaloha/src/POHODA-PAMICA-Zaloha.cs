@@ -165,7 +165,7 @@ namespace PohodaZaloha
             Directory.CreateDirectory(IniSlozka);
             StringBuilder b = new StringBuilder();
             b.AppendLine("; PRIROTO s.r.o. - www.priroto.example");
-            b.AppendLine("; Vytvořeno: POHODA/PAMICA - Záloha MDB v0.3.5, " + DateTime.Now.ToString("d. M. yyyy HH:mm"));
+            b.AppendLine("; Vytvořeno: " + Program.Nazev + " v" + Program.Verze + ", " + DateTime.Now.ToString("d. M. yyyy HH:mm"));
             b.AppendLine("; Nastavení se upravuje v okně POHODA-PAMICA-Zaloha.exe. Ruční úpravy jsou možné, okno je při uložení přepíše.");
             b.AppendLine("; Formát je shodný s pohoda-zaloha-mdb v0.2 (skript v PowerShellu), sekce [Planovac] je nová.");
             b.AppendLine();
@@ -285,7 +285,7 @@ namespace PohodaZaloha
             Zacni(Sirka, zkouska
                 ? "Zkouška nanečisto: vypíše, které databáze by se zálohovaly a které staré zálohy by se mazaly. Nic se nezapíše ani nesmaže."
                 : "Záloha podle nastavení v hlavním okně, pod přihlášeným uživatelem. Protokol se ukládá do C:\\ProgramData\\POHODA-Zaloha\\protokoly.");
-            this.Text = "POHODA/PAMICA - Záloha MDB v0.3.5 - " + (zkouska ? "zkouška nanečisto" : "záloha");
+            this.Text = Program.Nazev + " v" + Program.Verze + " - " + (zkouska ? "zkouška nanečisto" : "záloha");
 
             lStav = new Label(); lStav.Font = Tucne; lStav.AutoSize = true; lStav.Location = new Point(Lx, Y);
             lStav.Text = zkouska ? "Zkouška nanečisto…" : "Zálohuji…";
