@@ -39,7 +39,7 @@ namespace PohodaZaloha
                 }
                 else if (a.StartsWith("/ini:", StringComparison.OrdinalIgnoreCase))
                 {
-                    // ini is read but not used in the code shown.
+                    // ini is read but not used.
                     ini = a.Substring(5).Trim('"');
                 }
                 else if (!a.StartsWith("/"))

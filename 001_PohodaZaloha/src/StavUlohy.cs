@@ -1,10 +1,4 @@
 using System;
-using System.Security;
-using System.Security.Cryptography;
-using Thread = System.Threading.Thread;
-using System.Threading;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace PohodaZaloha
 {

@@ -1,16 +1,12 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Management;
-using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace PohodaZaloha
 {
