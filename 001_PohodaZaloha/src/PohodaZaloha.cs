@@ -234,7 +234,7 @@ namespace PohodaZaloha
             if (n == 0) return null;
             switch (m.Groups[2].Value)
             {
-                // Example: "13t" from 2024-03-31 gives 2024-01-01 (91 days back).
+                // Example: "13t" from 2024-03-31 gives 2023-12-31 (91 days back).
                 case "t": return od.AddDays(-7 * n);
                 // AddMonths clamps to the end of the month: "1m" from 31 March gives 29 February
                 // in a leap year.

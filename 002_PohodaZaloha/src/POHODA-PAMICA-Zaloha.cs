@@ -91,9 +91,9 @@ namespace PohodaZaloha
 
             // Only the keys Zdroj and Zdroj1 to Zdroj9 are read, in that order; a key such as
             // Zdroj10 is silently ignored. Key matching ignores case.
-            var cast = new List<string> { "zdroj" };
-            for (int i = 1; i <= 9; i++) cast.Add("zdroj" + i);
-            foreach (string k in cast)
+            var klice = new List<string> { "zdroj" };
+            for (int i = 1; i <= 9; i++) klice.Add("zdroj" + i);
+            foreach (string k in klice)
                 if (h.ContainsKey(k))
                     foreach (string v in h[k])
                     {
@@ -103,9 +103,9 @@ namespace PohodaZaloha
                         n.Zdroje.Add(new ZdrojZalohy(p[0].Trim().Trim('"'), p.Length > 1 ? ZdrojZalohy.OcistiNazev(p[1]) : string.Empty));
                     }
 
-            cast.Clear(); cast.Add("cil");
-            for (int i = 1; i <= 9; i++) cast.Add("cil" + i);
-            foreach (string k in cast)
+            klice.Clear(); klice.Add("cil");
+            for (int i = 1; i <= 9; i++) klice.Add("cil" + i);
+            foreach (string k in klice)
                 if (h.ContainsKey(k))
                     foreach (string v in h[k])
                     {
